@@ -55,6 +55,18 @@ namespace Cyteren.Tsp.Telephony
 			return CreateNewCall(callHandle, callId, origin, tapiCallHandle, line);
 		}
 
+		/// <summary>
+		/// Creates a call the server started. TAPI is asked for its handle of the new call
+		/// through LINE_NEWCALL before the call is created.
+		/// </summary>
+		public Call CreateNewCall(string callId, CallOrigin origin, Line line)
+		{
+			IntPtr callHandle = GetNewCallHandle();
+			HTAPICALL__* tapiCallHandle = null;
+			GetNewTapiCallHandle(callHandle, &tapiCallHandle, line);
+			return CreateNewCall(callHandle, callId, origin, tapiCallHandle, line);
+		}
+
 		private Call CreateNewCall(IntPtr callHandle, string callId, CallOrigin origin, HTAPICALL__* tapiCallHandle, Line line)
 		{
 			// The settings read by this manager's constructor are handed to every call, so each
@@ -173,7 +185,7 @@ namespace Cyteren.Tsp.Telephony
 			log.Debug("GetNewTapiCallHandle: TAPI  <---  TSP # LineEvent.NewCall(...)");
 			// TAPI writes its handle for the new call into *hCall. A null result is only logged,
 			// so the caller has to check it.
-			line.FireEvent(0, 500, (ulong)callHandle.ToInt32(), hCall, 0);
+			line.FireEvent(null, 500, (ulong)callHandle.ToInt32(), (ulong)hCall, 0);
 			if (*hCall == null)
 				log.Error("GetNewTapiCallHandle: TAPI didn't return a valid call handle. (Busy?)");
 		}

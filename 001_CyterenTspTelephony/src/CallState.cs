@@ -20,6 +20,7 @@ namespace Cyteren.Tsp.Telephony
   Dialing = 0x00000010,
   DialTone = 0x00000008,
   Accepted = 0x00000004,
-  Offering = 0x00000002
+  Offering = 0x00000002,
+  Transferring = 0x00010000
  }
 }

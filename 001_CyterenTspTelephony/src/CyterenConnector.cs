@@ -54,7 +54,7 @@ namespace Cyteren.Tsp.Telephony
                     properties["authorizedGroup"] = account.Value;
                     properties["exclusiveAddressUse"] = false;
                     IpcChannel channel = new IpcChannel(properties, clientProvider, serverProvider);
-                    ChannelServices.RegisterChannel(channel, true);
+                    ChannelServices.RegisterChannel(channel, (object)channel is ISecurableChannel);
                     _Channel = channel;
                 }
                 catch (Exception exception)

@@ -12,9 +12,7 @@ using log4net;
 
 using Cyteren.Integration.Uci.V20;
 using Cyteren.TspRegistry.Contract;
-using Cyteren.TspRegistry;
 using Microsoft.Win32;
-using cyterenUCIPcapiNotificationV20_0;
 
 namespace Cyteren.Tsp.Telephony {
 	/// <summary>Provides access to TSP lines by some methods.</summary>

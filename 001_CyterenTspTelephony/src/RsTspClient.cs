@@ -308,7 +308,7 @@ namespace Cyteren.Tsp.Telephony
 					props["exclusiveAddressUse"] = false;
 
 					_channel = new IpcChannel(props, clientProvider, serverProvider);
-					ChannelServices.RegisterChannel(_channel, true /* secure */);
+					ChannelServices.RegisterChannel(_channel, (object)_channel is ISecurableChannel);
 					return true;
 				}
 				catch (System.Exception e)
