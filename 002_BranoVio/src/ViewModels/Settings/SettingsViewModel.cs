@@ -18,6 +18,7 @@ using System.Linq.Expressions;
 
 namespace BranoVio.ViewModels.Settings
 {
+    using Settings = BranoVio.Infrastructure.Config.Settings;
     /// <summary>
     /// Settings dialog state. Instances come from FromSettings, which wires the controllers and
     /// caches; the parameterless constructor leaves them null, so saving or checking the directory
