@@ -17,6 +17,19 @@ namespace Tests
         public UciServerStub.UciServerStub Server;
         private readonly List<string> opened = new List<string>();
         private bool shutDown;
+        private readonly List<IDisposable> owned = new List<IDisposable>();
+
+        public IDisposable OwnedOf(Type type)
+        {
+            return owned.Find(type.IsInstanceOfType);
+        }
+
+        /// <summary>Disposed after the provider's shutdown.</summary>
+        public T Own<T>(T disposable) where T : IDisposable
+        {
+            owned.Add(disposable);
+            return disposable;
+        }
         private readonly System.IO.TextWriter console;
 
         public TapiSession(bool withServer = true, bool start = true)
@@ -61,6 +74,7 @@ namespace Tests
                 Host.Command("quit");
             }
             if (Server != null) Server.Dispose();
+            owned.ForEach(d => d.Dispose());
             System.Console.SetOut(console);
         }
     }
