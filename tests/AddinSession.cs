@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using BranoVio;
 using BranoVio.Infrastructure.Config;
 using BranoVio.Interop;
@@ -47,11 +48,25 @@ namespace Tests
             get { return Addin.Settings; }
         }
 
-        /// <summary>The explorer pane's view model, made as CyterenForm makes it.</summary>
+        /// <summary>
+        /// The explorer pane's view model, made as CyterenForm makes it. Its synchronization context
+        /// runs posted work at once, so the server's call states are handled in their order.
+        /// </summary>
         public MainControlViewModel Pane()
         {
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new InlineContext());
             Addin.MainControlViewModel = new MainControlViewModel();
+            SynchronizationContext.SetSynchronizationContext(previous);
             return Addin.MainControlViewModel;
+        }
+
+        private class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
         }
 
         public MAPIFolder Folder(string entryId)
