@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using BranoVio;
 using BranoVio.Infrastructure.Config;
+using BranoVio.Infrastructure.Extensions;
 using BranoVio.Interop;
 using BranoVio.Interop.Model;
 using BranoVio.Persistence;
@@ -112,6 +113,10 @@ namespace Tests
             dialog.Folders = (ObservableCollection<FolderViewModel>)typeof(SettingsViewModel)
                 .GetMethod("MapFolders", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { new FolderManager(Outlook).GetPrivateContactsFolders(), settings.SearchFolders, dialog });
+            foreach (var folder in dialog.Folders.SelectDeep(x => x.SubFolders).Where(x => x.IsSelected))
+            {
+                folder.UpdateRecursive();
+            }
             dialog.HasChanges = false;
             return dialog;
         }

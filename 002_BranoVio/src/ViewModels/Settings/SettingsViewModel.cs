@@ -439,7 +439,7 @@ namespace BranoVio.ViewModels.Settings
                 {
                     // A failed connect is swallowed so the remaining save steps still run; the new
                     // directory settings are kept either way.
-                    _exchangeController.Initialize(ewsSettings.User, ewsSettings.Password, ewsSettings.Url, ewsSettings.ExchangeVersion);
+                    _exchangeController.Initialize(ewsSettings.User, EwsPassword, ewsSettings.Url, ewsSettings.ExchangeVersion);
                 }
                 catch
                 {
