@@ -23,11 +23,10 @@ namespace AddinExpress.OL
         }
 
         public List<ADXOlFormsCollectionItem> Items { get; private set; }
-        public AddinExpress.MSO.ADXAddinModule Owner { get; private set; }
 
+        /// <summary>The framework shows the items' forms for this module; Mono cannot show them here.</summary>
         public void SetOwner(AddinExpress.MSO.ADXAddinModule owner)
         {
-            Owner = owner;
         }
     }
 
