@@ -111,7 +111,7 @@ namespace Tests
                 {
                     s.Server.Command(command);
                 }
-                TestEnvironment.WaitFor(() => pane.CallLog.Any(e => e.Number == "0304"), "the last call in the log");
+                TestEnvironment.WaitFor(() => s.OnUiThread(() => pane.CallLog.Any(e => e.Number == "0304")), "the last call in the log");
                 Assert.Equal(new[] { RedialEntryState.OutboundMissed, RedialEntryState.OutboundOk, RedialEntryState.InboundMissed },
                     pane.CallLog.Select(e => e.State).ToArray());
                 Assert.Equal(new[] { "0304", "0303", "0302" }, new RedialController().Entries.Select(e => e.Number));

@@ -29,6 +29,7 @@ namespace Tests
         public readonly AddinModule Addin;
         public UciServerStub.UciServerStub Server;
         private readonly TextWriter console;
+        private readonly InlineContext ui = new InlineContext();
 
         public AddinSession(bool withServer = true, Action<EwsSettingsStore> ews = null)
         {
@@ -51,22 +52,29 @@ namespace Tests
 
         /// <summary>
         /// The explorer pane's view model, made as CyterenForm makes it. Its synchronization context
-        /// runs posted work at once, so the server's call states are handled in their order.
+        /// runs posted work at once, so the server's call states are handled in their order, one at a
+        /// time as on the UI thread.
         /// </summary>
         public MainControlViewModel Pane()
         {
             var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new InlineContext());
+            SynchronizationContext.SetSynchronizationContext(ui);
             Addin.MainControlViewModel = new MainControlViewModel();
             SynchronizationContext.SetSynchronizationContext(previous);
             return Addin.MainControlViewModel;
+        }
+
+        /// <summary>Reads what the pane's posted work changes, as the UI thread would, between two posts.</summary>
+        public T OnUiThread<T>(Func<T> read)
+        {
+            lock (ui) return read();
         }
 
         private class InlineContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback d, object state)
             {
-                d(state);
+                lock (this) d(state);
             }
         }
 
