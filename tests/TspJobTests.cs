@@ -159,6 +159,7 @@ namespace Tests
             {
                 Assert.Contains("lineClose rc=00000000", s.Command("close 0"));
                 Assert.Equal(0, s.Server.ClientCount);
+                Assert.Contains("lineMakeCall rc=8000002B", s.Command("call 0 4711"));
                 Assert.NotNull(ChannelServices.GetChannel(UciServerConstants.ChannelGuidToTsp));
                 Assert.Contains("providerShutdown rc=00000000", s.Command("quit"));
                 Assert.Null(ChannelServices.GetChannel(UciServerConstants.ChannelGuidToTsp));

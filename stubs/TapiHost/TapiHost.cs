@@ -169,7 +169,10 @@ namespace TapiHostStub
                     result = string.Format("lineGetLineDevStatus rc={0:X8} activeCalls={1}", rc, calls);
                     break;
                 case "close":
-                    result = string.Format("lineClose rc={0:X8}", TapiProvider.lineClose(Line(w[1])));
+                    // TAPI invalidates the hLine at lineClose, so a closed line's handle is forgotten.
+                    rc = TapiProvider.lineClose(Line(w[1]));
+                    if (rc == 0) hdLines.Remove(uint.Parse(w[1]));
+                    result = string.Format("lineClose rc={0:X8}", rc);
                     break;
                 case "quit":
                     result = string.Format("providerShutdown rc={0:X8}", TapiProvider.providerShutdown());
