@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -52,8 +53,8 @@ namespace Tests
 
         /// <summary>
         /// The explorer pane's view model, made as CyterenForm makes it. Its synchronization context
-        /// runs posted work at once, so the server's call states are handled in their order, one at a
-        /// time as on the UI thread.
+        /// works like Outlook's UI thread: posts run one at a time, in their order, and a post made
+        /// while one runs waits until that one is done.
         /// </summary>
         public MainControlViewModel Pane()
         {
@@ -64,17 +65,35 @@ namespace Tests
             return Addin.MainControlViewModel;
         }
 
-        /// <summary>Reads what the pane's posted work changes, as the UI thread would, between two posts.</summary>
-        public T OnUiThread<T>(Func<T> read)
+        /// <summary>Runs work as the UI thread would, between two posts; what it posts runs after it.</summary>
+        public T OnUiThread<T>(Func<T> work)
         {
-            lock (ui) return read();
+            var result = default(T);
+            ui.Post(_ => result = work(), null);
+            return result;
         }
 
         private class InlineContext : SynchronizationContext
         {
+            private readonly Queue<Action> posted = new Queue<Action>();
+            private bool busy;
+
             public override void Post(SendOrPostCallback d, object state)
             {
-                lock (this) d(state);
+                lock (this)
+                {
+                    posted.Enqueue(() => d(state));
+                    if (busy) return;
+                    busy = true;
+                    try
+                    {
+                        while (posted.Count > 0) posted.Dequeue()();
+                    }
+                    finally
+                    {
+                        busy = false;
+                    }
+                }
             }
         }
 

@@ -75,17 +75,22 @@ namespace Tests
                 Assert.Equal(new[] { "F2" }, pane.MapiFolderCache.Folders.Select(f => f.EntryID));
                 TestEnvironment.WaitFor(() => pane.PhoneNumberCache.FindContact("0221 44556677") == null, "the rebuild without the subfolder");
 
-                dialog.UsePhoneNumberNormalization = false;
+                // Apply runs on the UI thread, as in Outlook; the rebuild must read the fields it saved.
                 dialog.SelectedChosenField = "MobileTelephoneNumber";
+                dialog.RemovePhoneNumberFieldCommand.Execute(null);
+                dialog.SelectedAvailableField = "PagerNumber";
+                dialog.ChosePhoneNumberFieldCommand.Execute(null);
+                s.OnUiThread(() => { dialog.ApplyCommand.Execute(null); return true; });
+                TestEnvironment.WaitFor(() => pane.PhoneNumberCache.FindContact("0160 1112223") != null, "the rebuild with the pager field");
+                Assert.Null(pane.PhoneNumberCache.FindContact("0171 9876543"));
+                Assert.NotNull(pane.PhoneNumberCache.FindContact("+49 30 1234567"));
+
+                dialog.UsePhoneNumberNormalization = false;
+                dialog.SelectedChosenField = "PagerNumber";
                 dialog.RemovePhoneNumberFieldCommand.Execute(null);
                 dialog.ApplyCommand.Execute(null);
                 Thread.Sleep(300);
-                Assert.NotNull(pane.PhoneNumberCache.FindContact("0171 9876543"));
-
-                dialog.UsePhoneNumberNormalization = true;
-                dialog.ApplyCommand.Execute(null);
-                TestEnvironment.WaitFor(() => pane.PhoneNumberCache.FindContact("0171 9876543") == null, "the rebuild without the mobile field");
-                Assert.NotNull(pane.PhoneNumberCache.FindContact("+49 30 1234567"));
+                Assert.NotNull(pane.PhoneNumberCache.FindContact("0160 1112223"));
             }
         }
 

@@ -19,6 +19,7 @@ namespace BranoVio.Interop
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private readonly MapiFolderCache _mapiFolderCache;
         private readonly object _locker = new object();
+        private readonly SynchronizationContext _context = SynchronizationContext.Current ?? new SynchronizationContext();
         private Dictionary<string, ContactEntry> _contacts = new Dictionary<string, ContactEntry>();
         private CancellationTokenSource _cancellation;
 
@@ -27,8 +28,12 @@ namespace BranoVio.Interop
             _mapiFolderCache = mapiFolderCache;
         }
 
-        /// <summary>Rebuilds the cache on a worker task; a build still running is cancelled.</summary>
-        public Task Initialize()
+        /// <summary>
+        /// Rebuilds the cache on a worker task; a build still running is cancelled. The build starts
+        /// through the context the cache was made on (Outlook's UI thread), after the command that
+        /// asked for it, so it reads the settings that command saved.
+        /// </summary>
+        public void Initialize()
         {
             var cancellation = new CancellationTokenSource();
             lock (_locker)
@@ -36,10 +41,10 @@ namespace BranoVio.Interop
                 CancelInitialization();
                 _cancellation = cancellation;
             }
-            var fields = AddinModule.CurrentInstance.Settings.SearchFields;
-            var folders = _mapiFolderCache.Folders;
-            return Task.Run(() =>
+            _context.Post(_ => Task.Run(() =>
             {
+                var fields = AddinModule.CurrentInstance.Settings.SearchFields;
+                var folders = _mapiFolderCache.Folders;
                 var contacts = new Dictionary<string, ContactEntry>();
                 foreach (var folder in folders)
                 {
@@ -67,7 +72,7 @@ namespace BranoVio.Interop
                     _contacts = contacts;
                 }
                 logger.Info("Phone number cache holds {0} numbers", contacts.Count);
-            }, cancellation.Token);
+            }, cancellation.Token), null);
         }
 
         public void CancelInitialization()
