@@ -6,34 +6,42 @@ using BranoVio.ViewModels;
 namespace BranoVio
 {
     /// <summary>
-    /// The explorer's bottom pane. It makes the add-in's MainControlViewModel once, shows it in
-    /// MainControl and opens a CallPopup for each incoming call the view model asks for.
+    /// The explorer's bottom pane: it shows the add-in's MainControlViewModel in MainControl.
     /// </summary>
     public class CyterenForm : AddinExpress.OL.ADXOlForm
     {
-        private readonly Dictionary<string, CallPopup> _popups = new Dictionary<string, CallPopup>();
+        private static readonly Dictionary<string, CallPopup> _popups = new Dictionary<string, CallPopup>();
 
         public CyterenForm()
+        {
+            Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = new MainControl { DataContext = GetMainControlViewModel() } });
+        }
+
+        /// <summary>
+        /// The add-in's one MainControlViewModel, made by the first explorer pane or inspector on
+        /// Outlook's UI thread. A CallPopup opens once for each incoming call it asks for, however
+        /// many Outlook windows are open.
+        /// </summary>
+        public static MainControlViewModel GetMainControlViewModel()
         {
             var addin = AddinModule.CurrentInstance;
             if (addin.MainControlViewModel == null)
             {
                 addin.MainControlViewModel = new MainControlViewModel();
+                addin.MainControlViewModel.PopupRequested += ShowPopup;
+                addin.MainControlViewModel.PopupClosed += ClosePopup;
             }
-            var viewModel = addin.MainControlViewModel;
-            viewModel.PopupRequested += ShowPopup;
-            viewModel.PopupClosed += ClosePopup;
-            Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = new MainControl { DataContext = viewModel } });
+            return addin.MainControlViewModel;
         }
 
-        private void ShowPopup(string callId, string number, string name)
+        private static void ShowPopup(string callId, string number, string name)
         {
             var popup = new CallPopup { DataContext = new { Number = number, Name = name } };
             _popups[callId] = popup;
             popup.Show();
         }
 
-        private void ClosePopup(string callId)
+        private static void ClosePopup(string callId)
         {
             CallPopup popup;
             if (_popups.TryGetValue(callId, out popup))

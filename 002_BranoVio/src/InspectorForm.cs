@@ -18,7 +18,7 @@ namespace BranoVio
         private void InspectorForm_Load(object sender, EventArgs e)
         {
             var item = ((Inspector)InspectorObj).CurrentItem;
-            var numbers = AddinModule.CurrentInstance.MainControlViewModel.GetPhoneNumbers(item);
+            var numbers = CyterenForm.GetMainControlViewModel().GetPhoneNumbers(item);
             Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = new MailInspectorControl { DataContext = numbers } });
         }
     }
