@@ -35,6 +35,7 @@ namespace Tests
         [InlineData(true, null, null, "+4930123", "004930123")]
         [InlineData(false, null, null, "004930123", "+4930123")]
         [InlineData(true, "9", "+49", "930123", "004930123")]
+        [InlineData(true, "0", "+49", "0301234", "0049301234")]
         [InlineData(false, "9", null, null, null)]
         [InlineData(true, "9", null, "", "")]
         public unsafe void CallFormatsNumbersAsTheRegistrySays(bool german, string prefix, string replacement, string number, string expected)
@@ -49,6 +50,8 @@ namespace Tests
                 call.CalledNumber = number;
                 Assert.Equal(expected, call.CallerNumber);
                 Assert.Equal(expected, call.CalledNumber);
+                call.SetState(CallState.Connected);
+                Assert.Equal(expected, call.ConnectedNumber);
             }
         }
 

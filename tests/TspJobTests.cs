@@ -48,7 +48,7 @@ namespace Tests
             using (var s = OpenSession())
             {
                 foreach (var bad in new[] { "", "012W3", "01@23", "01$2", "01?2", "0123;" })
-                    Assert.Contains("lineMakeCall rc=80000048", s.Command("call 0 " + bad));
+                    Assert.Contains("lineMakeCall rc=80000010", s.Command("call 0 " + bad));
                 Assert.Contains("lineMakeCall rc=00000000", s.Command("call 0 T0301234"));
                 s.Console.WaitFor("PlaceCall(number=0301234, phone=)");
                 s.Tapi.WaitFor("state=RingBack");

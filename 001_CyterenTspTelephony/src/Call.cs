@@ -66,12 +66,13 @@ namespace Cyteren.Tsp.Telephony
 		{
 			if (this.Origin == CallOrigin.Inbound)
 			{
-				ConnectedNumber = this.CallerNumber;
+				// The numbers are already formatted, so they are stored without a second pass.
+				SetInfoChanged(m_ConnectedNumber, m_ConnectedNumber = this.CallerNumber, (uint)LINECALLINFOSTATE.LINECALLINFOSTATE_CONNECTEDID);
 				ConnectedName = this.CallerName;
 			}
 			else
 			{
-				ConnectedNumber = this.CalledNumber;
+				SetInfoChanged(m_ConnectedNumber, m_ConnectedNumber = this.CalledNumber, (uint)LINECALLINFOSTATE.LINECALLINFOSTATE_CONNECTEDID);
 				ConnectedName = this.CalledName;
 			}
 		}

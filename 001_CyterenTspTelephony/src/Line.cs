@@ -264,12 +264,12 @@ namespace Cyteren.Tsp.Telephony
             }
             catch (Exception ex)
             {
-                // Every failure leaves here as a TapiException with LINEERR_OPERATIONFAILED,
-                // including the LINEERR_INVALADDRESS ones thrown above. The original exception is
-                // kept as the inner exception.
+                // Every failure leaves here as a TapiException; the LINEERR_INVALADDRESS ones thrown
+                // above keep their code, any other gets LINEERR_OPERATIONFAILED. The original
+                // exception is kept as the inner exception.
                 exception = ex;
                 log.Info("ParseTelNumber: Could not parse destination number.", exception);
-                throw new TapiException("Could not parse destination number.", NativeConstants.LINEERR_OPERATIONFAILED, exception);
+                throw new TapiException("Could not parse destination number.", ex is TapiException ? ((TapiException)ex).ErrorCode : NativeConstants.LINEERR_OPERATIONFAILED, exception);
             }
 
             return modifiedNumber;
@@ -300,6 +300,10 @@ namespace Cyteren.Tsp.Telephony
                         exception = win32ex;
                         log.Debug("GetLineNamePrefix: Could not read LineNamePrefix from registry.", exception);
                     }
+                    finally
+                    {
+                        regKey.Close();
+                    }
                 }
             }
 
@@ -328,6 +332,10 @@ namespace Cyteren.Tsp.Telephony
                     {
                         exception = win32ex;
                         log.Debug("GetLineNameSeparator: Could not read LineNameSeparator from " + "registry.", exception);
+                    }
+                    finally
+                    {
+                        regKey.Close();
                     }
                 }
             }
