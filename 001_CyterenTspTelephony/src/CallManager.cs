@@ -209,6 +209,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 #pragma warning disable 0168
                 catch (Exception ke) { keyReadException = ke; log.Debug("GetUseGermanNumberFormat: Could not read UseGermanNumberFormat from registry.", keyReadException); }
+				finally { key.Close(); }
 #pragma warning restore 0168            
             return false;
 		}
@@ -227,6 +228,7 @@ namespace Cyteren.Tsp.Telephony
 					return (string)key.GetValue("RemoveNumberPrefix");
 				}
 				catch (Exception ke) { keyReadException = ke; log.Debug("GetRemoveNumberPrefix: Could not read RemoveNumberPrefix from registry.", keyReadException); }
+				finally { key.Close(); }
 			return null;
 		}
 
@@ -242,6 +244,7 @@ namespace Cyteren.Tsp.Telephony
 					return (string)key.GetValue("PrefixReplacement");
 				}
 				catch (Exception ke) { keyReadException = ke; log.Debug("GetPrefixReplacement: Could not read PrefixReplacement from registry.", keyReadException); }
+				finally { key.Close(); }
 			return null;
 		}
 

@@ -52,7 +52,7 @@ namespace Cyteren.Tsp.Telephony
                     properties["portName"] = "CYTEREN-TSP";
                     properties["secure"] = true;
                     properties["authorizedGroup"] = account.Value;
-                    properties["exclusiveAddressUse"] = false;
+                    properties["exclusiveAddressUse"] = true;
                     IpcChannel channel = new IpcChannel(properties, clientProvider, serverProvider);
                     ChannelServices.RegisterChannel(channel, (object)channel is ISecurableChannel);
                     _Channel = channel;
@@ -94,6 +94,11 @@ namespace Cyteren.Tsp.Telephony
             Monitor.Enter(this);
             try
             {
+                // A tick queued before Stop closed the timer finds it gone and does nothing.
+                if (this.m_ReconnectTimer == null)
+                {
+                    return;
+                }
                 bool attached = this.Attached;
                 if (!(attached && this.KeepAlive()))
                 {

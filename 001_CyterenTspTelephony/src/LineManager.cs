@@ -71,11 +71,10 @@ namespace Cyteren.Tsp.Telephony {
 		private void AddLine(Line s) {
 			lock (this) {
 				IntPtr lineHandle = s.Handle;
-				if (!linesByHandle.ContainsKey(lineHandle)) {
+				// A line whose handle or Windows user name is already mapped is not added.
+				if (!linesByHandle.ContainsKey(lineHandle) && (s.WcInfo.WindowsUserName == null || !linesByWindowsName.ContainsKey(s.WcInfo.WindowsUserName))) {
 					linesByHandle.Add(s.Handle, s);
 					if (s.WcInfo.WindowsUserName != null) {
-						// Only the handle is checked for duplicates. A second line for an already
-						// mapped user name makes Add throw after the handle entry has been stored.
 						linesByWindowsName.Add(s.WcInfo.WindowsUserName, s);
 					}
 					log.DebugFormat("AddLine: Added {0} with id {1}",
@@ -262,6 +261,8 @@ namespace Cyteren.Tsp.Telephony {
 					}
 				} catch (Exception e) {
 					log.Debug("GetTerminalServerModeEnabled: Could not read TerminalServerMode from registry.", e);
+				} finally {
+					cyterenTspKey.Close();
 				}
 			}
 			return false;

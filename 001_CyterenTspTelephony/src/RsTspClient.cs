@@ -303,9 +303,8 @@ namespace Cyteren.Tsp.Telephony
 					props["portName"] = TspConstants.IpcPortForTsp;
 					props["authorizedGroup"] = ntUser.Value;
 					props["secure"] = true;
-					// With exclusive use off, another process may also listen on the same pipe
-					// name.
-					props["exclusiveAddressUse"] = false;
+					// Exclusive use keeps another process from listening on the same pipe name.
+					props["exclusiveAddressUse"] = true;
 
 					_channel = new IpcChannel(props, clientProvider, serverProvider);
 					ChannelServices.RegisterChannel(_channel, (object)_channel is ISecurableChannel);

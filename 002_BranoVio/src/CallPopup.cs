@@ -98,10 +98,10 @@ namespace BranoVio
                 };
 
                 // Popup does not fit on screen.
-                if (initEmptyPosition.Top < 0)
+                if (initEmptyPosition.Top < currentScreen.WorkingArea.Top)
                 {
-                    // A slot is rejected only when its top would go above screen coordinate 0. If
-                    // no slot fits, the list stays empty and every popup closes at once.
+                    // A slot is rejected when its top would go above the working area. If no slot
+                    // fits, the list stays empty and every popup closes at once.
                     break;
                 }
 
