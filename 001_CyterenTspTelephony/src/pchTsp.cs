@@ -74,7 +74,7 @@ internal struct OpaqueHandleThree
   private long value;
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
   [StructLayout(LayoutKind.Sequential, Size = 8)]
   internal struct LanguageSupport
