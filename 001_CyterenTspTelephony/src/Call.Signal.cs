@@ -33,7 +33,7 @@ namespace Cyteren.Tsp.Telephony
 		// Reports the current call state to TAPI
 		private void SignalState()
 		{
-			m_Line.FireEvent(m_TapiHandle, LINE_CALLSTATE, (ulong)(int)m_State, 0, 0);
+			m_Line.FireEvent(m_TapiHandle, LINE_CALLSTATE, (ulong)m_State, 0, 0);
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace Cyteren.Tsp.Telephony
 	/// </summary>
 	internal unsafe partial class Call
 	{
-		private static readonly new ILog log = LogManager.GetLogger(typeof(Call));
+		private static readonly ILog log = LogManager.GetLogger(typeof(Call));
 
 		private CallOrigin m_Origin;
 		CallState m_State;
@@ -76,11 +76,11 @@ namespace Cyteren.Tsp.Telephony
 				ConnectedName = this.CalledName;
 			}
 		}
-		private void SetInfoChanged(string s1, string s2, uint changedInfo)
+		private void SetInfoChanged(string oldValue, string newValue, uint changedInfo)
 		{
 			// Null and empty count as equal, so going from null to "" flags nothing. Flags only
 			// accumulate here; nothing in this method clears them.
-			if (String.IsNullOrEmpty(s1) ? !String.IsNullOrEmpty(s2) : !s1.Equals(s2))
+			if (String.IsNullOrEmpty(oldValue) ? !String.IsNullOrEmpty(newValue) : !oldValue.Equals(newValue))
 				m_InfoChanged |= changedInfo;
 		}
 
@@ -88,10 +88,7 @@ namespace Cyteren.Tsp.Telephony
 		{
 			if(log.IsDebugEnabled)
 			{
-				//the ID
-				string id = this.m_Id;
-
-				log.DebugFormat("SetState: Setting state to {0} of call {1}.", Enum.GetName(typeof(CallState), state), id); 
+				log.DebugFormat("SetState: Setting state to {0} of call {1}.", Enum.GetName(typeof(CallState), state), this.m_Id); 
 			}
 			// Connected info is copied before SignalInfo, so the flags it sets are already in
 			// m_InfoChanged at that point. The info is signalled before the new state is stored

@@ -16,7 +16,7 @@ namespace Cyteren.Tsp.Telephony
 	/// </summary>
 	internal unsafe class CallManager : IDisposable
 	{
-		private static readonly new ILog log = LogManager.GetLogger(typeof(CallManager));
+		private static readonly ILog log = LogManager.GetLogger(typeof(CallManager));
 
 		/// <summary>
 		/// Call counter used to generate call handles
@@ -47,12 +47,7 @@ namespace Cyteren.Tsp.Telephony
 		/// <returns>The newly created call object</returns>
 		public Call CreateNewCall(string callId, CallOrigin origin, HTAPICALL__* tapiCallHandle, Line line)
 		{
-			// The counter is incremented first, so handles start at 1. In the default unchecked
-			// context, counts above int.MaxValue become negative IntPtr values, and after the uint
-			// wraps a handle still in use would make AddCall throw.
-			uint tempCallHandle = ++m_CallCounter;
-			IntPtr callHandle = new IntPtr((int)tempCallHandle);
-			return CreateNewCall(callHandle, callId, origin, tapiCallHandle, line);
+			return CreateNewCall(GetNewCallHandle(), callId, origin, tapiCallHandle, line);
 		}
 
 		/// <summary>
@@ -81,9 +76,10 @@ namespace Cyteren.Tsp.Telephony
 
 		private IntPtr GetNewCallHandle()
 		{
-			uint tempCallHandle = ++m_CallCounter;
-			IntPtr callHandle = new IntPtr((int)tempCallHandle);
-			return callHandle;
+			// The counter is incremented first, so handles start at 1. In the default unchecked
+			// context, counts above int.MaxValue become negative IntPtr values, and after the uint
+			// wraps a handle still in use would make AddCall throw.
+			return new IntPtr((int)++m_CallCounter);
 		}
 
 		/// <summary>
@@ -97,8 +93,7 @@ namespace Cyteren.Tsp.Telephony
 			// lock(this) guards m_Calls and is the same lock the indexer and AddCall take.
 			lock (this)
 			{
-				IntPtr callHandle = call.Handle;
-				m_Calls.Remove(callHandle);
+				m_Calls.Remove(call.Handle);
 			}
 		}
 
@@ -106,8 +101,7 @@ namespace Cyteren.Tsp.Telephony
 		{
 			lock (this)
 			{
-				IntPtr callHandle = call.Handle;
-				m_Calls.Add(callHandle, call);
+				m_Calls.Add(call.Handle, call);
 			}
 		}
 
@@ -127,7 +121,7 @@ namespace Cyteren.Tsp.Telephony
 					// An unknown handle is reported to TAPI as LINEERR_INVALCALLHANDLE, and the
 					// message shows the handle as 8 hex digits.
 					if (!m_Calls.ContainsKey(handle))
-						throw new TapiException(String.Format("Invalid call handle 0x{0:X8}", handle), RegisterAPI.LINEERR_INVALCALLHANDLE);
+						throw new TapiException(String.Format("Invalid call handle 0x{0:X8}", handle), NativeConstants.LINEERR_INVALCALLHANDLE);
 					call = m_Calls[handle];
 				}
 				return call;
@@ -194,10 +188,9 @@ namespace Cyteren.Tsp.Telephony
 		{
 			byte[] value = null;
 			RegistryKey key;
-			Exception keyReadException = null;
 
 			// If the key is missing, the defaults are false and null prefixes.
-			key = Registry.LocalMachine.OpenSubKey("Software\\" + "CYTEREN" + "\\TSP");
+			key = Registry.LocalMachine.OpenSubKey("Software\\CYTEREN\\TSP");
 			if (key != null)
 				try
 				{
@@ -207,19 +200,16 @@ namespace Cyteren.Tsp.Telephony
 					value = (byte[])key.GetValue("UseGermanNumberFormat");
 					if ((value.Length > 0) && (value[0] == 1)) return true;
 				}
-#pragma warning disable 0168
-                catch (Exception ke) { keyReadException = ke; log.Debug("GetUseGermanNumberFormat: Could not read UseGermanNumberFormat from registry.", keyReadException); }
+				catch (Exception ke) { log.Debug("GetUseGermanNumberFormat: Could not read UseGermanNumberFormat from registry.", ke); }
 				finally { key.Close(); }
-#pragma warning restore 0168            
-            return false;
+			return false;
 		}
 
 		static string GetRemoveNumberPrefix()
 		{
 			RegistryKey key;
-			Exception keyReadException = null;
 
-			key = Registry.LocalMachine.OpenSubKey("Software\\" + "CYTEREN" + "\\TSP");
+			key = Registry.LocalMachine.OpenSubKey("Software\\CYTEREN\\TSP");
 			if (key != null)
 				try
 				{
@@ -227,7 +217,7 @@ namespace Cyteren.Tsp.Telephony
 					// InvalidCastException, which is caught and also gives null.
 					return (string)key.GetValue("RemoveNumberPrefix");
 				}
-				catch (Exception ke) { keyReadException = ke; log.Debug("GetRemoveNumberPrefix: Could not read RemoveNumberPrefix from registry.", keyReadException); }
+				catch (Exception ke) { log.Debug("GetRemoveNumberPrefix: Could not read RemoveNumberPrefix from registry.", ke); }
 				finally { key.Close(); }
 			return null;
 		}
@@ -235,15 +225,14 @@ namespace Cyteren.Tsp.Telephony
 		static string GetPrefixReplacement()
 		{
 			RegistryKey key;
-			Exception keyReadException = null;
 
-			key = Registry.LocalMachine.OpenSubKey("Software\\" + "CYTEREN" + "\\TSP");
+			key = Registry.LocalMachine.OpenSubKey("Software\\CYTEREN\\TSP");
 			if (key != null)
 				try
 				{
 					return (string)key.GetValue("PrefixReplacement");
 				}
-				catch (Exception ke) { keyReadException = ke; log.Debug("GetPrefixReplacement: Could not read PrefixReplacement from registry.", keyReadException); }
+				catch (Exception ke) { log.Debug("GetPrefixReplacement: Could not read PrefixReplacement from registry.", ke); }
 				finally { key.Close(); }
 			return null;
 		}
@@ -253,7 +242,7 @@ namespace Cyteren.Tsp.Telephony
 			Dispose(false);
 		}
 
-		private void go()
+		private void ReleaseResources()
 		{
 		}
 
@@ -264,9 +253,9 @@ namespace Cyteren.Tsp.Telephony
 		/// <param name="disposing">true, if called manually; false, if not</param>
 		protected virtual void Dispose(bool disposing)
 		{
-			// The finalizer passes false, so go only runs on an explicit Dispose.
-			if (disposing == true)
-				go();
+			// The finalizer passes false, so ReleaseResources only runs on an explicit Dispose.
+			if (disposing)
+				ReleaseResources();
 		}
 
 		/// <summary>

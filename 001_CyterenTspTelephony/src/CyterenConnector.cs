@@ -54,6 +54,7 @@ namespace Cyteren.Tsp.Telephony
                     properties["authorizedGroup"] = account.Value;
                     properties["exclusiveAddressUse"] = true;
                     IpcChannel channel = new IpcChannel(properties, clientProvider, serverProvider);
+                    // Tested on the object at run time: Mono's IpcChannel is not securable.
                     ChannelServices.RegisterChannel(channel, (object)channel is ISecurableChannel);
                     _Channel = channel;
                 }
@@ -88,7 +89,7 @@ namespace Cyteren.Tsp.Telephony
             }
         }
 
-        private void OnTimerElapsed(object o, ElapsedEventArgs e)
+        private void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             Monitor.Enter(this.m_Line);
             Monitor.Enter(this);
@@ -143,21 +144,21 @@ namespace Cyteren.Tsp.Telephony
             Monitor.Enter(this);
             try
             {
-                bool flag = this.Attached;
-                if (!flag)
+                bool connected = this.Attached;
+                if (!connected)
                 {
                     if (this.CreateProxy())
                     {
-                        bool flag2 = this.AttachClient();
+                        bool attached = this.AttachClient();
                         if (!connectionRequired)
                         {
-                            flag = true;
+                            connected = true;
                         }
                         else
                         {
-                            flag = flag2;
+                            connected = attached;
                         }
-                        if (flag | flag2)
+                        if (connected | attached)
                         {
                             this.OnConnectionEstablished();
                         }
@@ -171,7 +172,7 @@ namespace Cyteren.Tsp.Telephony
                         this.OnConnectionFailed();
                     }
                 }
-                return flag;
+                return connected;
             }
             finally
             {
@@ -200,20 +201,20 @@ namespace Cyteren.Tsp.Telephony
 
         private bool KeepAlive()
         {
-            bool flag;
+            bool attached;
             Monitor.Enter(this);
             try
             {
                 if (this.Attached)
                 {
-                    this.m_Attached = ((UciServerConnection) this.m_UciServer).KeepAlive(this);
+                    this.m_Attached = this.m_UciServer.KeepAlive(this);
                     if (!this.m_Attached)
                     {
                         log.Info("KeepAlive: Connection to the UCI.NET server has been reset.");
                         this.m_ServiceAvailable = false;
                     }
                 }
-                flag = this.Attached;
+                attached = this.Attached;
             }
             catch (RemotingException remotingException)
             {
@@ -223,20 +224,20 @@ namespace Cyteren.Tsp.Telephony
                 {
                     log.Debug(string.Format("KeepAlive: Connection to the UCI.NET server for {0} lost.", this.m_Line.Name), remotingException);
                 }
-                flag = this.Attached;
+                attached = this.Attached;
             }
             catch (Exception exception)
             {
                 this.m_Attached = false;
                 this.m_ServiceAvailable = false;
                 log.Error(string.Format("KeepAlive: Failure communicating with UCI.NET server for {0}.", this.m_Line.Name), exception);
-                flag = this.Attached;
+                attached = this.Attached;
             }
             finally
             {
                 Monitor.Exit(this);
             }
-            return flag;
+            return attached;
         }
 
         private bool CreateProxy()
@@ -248,9 +249,8 @@ namespace Cyteren.Tsp.Telephony
                 {
                     url = "ipc://" + this.m_Line.WcInfo.RemotingPort + "/" + UciServerConstants.IpcObjectName;
                     log.DebugFormat("CreateProxy: Creating proxy for remote object at {0}", url);
-                    UciServer uciServer = (UciServer) Activator.GetObject(typeof(UciServer), url);
-                    this.m_UciServer = uciServer;
-                    if (uciServer != null)
+                    this.m_UciServer = (UciServer) Activator.GetObject(typeof(UciServer), url);
+                    if (this.m_UciServer != null)
                     {
                         return true;
                     }
@@ -316,7 +316,7 @@ namespace Cyteren.Tsp.Telephony
                     try
                     {
                         log.DebugFormat("DetachClient:  TSP   --->  UCI.NET # DetachClient() for {0}", this.m_Line.Name);
-                        ((UciServerConnection) this.m_UciServer).DetachClient(this);
+                        this.m_UciServer.DetachClient(this);
                     }
                     catch (RemotingException)
                     {
@@ -339,7 +339,7 @@ namespace Cyteren.Tsp.Telephony
             AsyncAttachClientDelegate d = new AsyncAttachClientDelegate(this.AsyncAttachClient);
             log.Debug("CallAsyncAttachClient: Invoking AsyncAttachClient asynchronously...");
             IAsyncResult result = d.BeginInvoke(null, null);
-            if (result.AsyncWaitHandle.WaitOne(secondsToWait * 0x3e8, false))
+            if (result.AsyncWaitHandle.WaitOne(secondsToWait * 1000, false))
             {
                 this.m_Attached = d.EndInvoke(result);
                 return true;
@@ -352,7 +352,7 @@ namespace Cyteren.Tsp.Telephony
         private bool AsyncAttachClient()
         {
             log.DebugFormat("AsyncAttachClient:  TSP   --->  UCI.NET # AttachClient() for {0}", this.m_Line.Name);
-            return ((UciServerConnection) this.m_UciServer).AttachClient(this);
+            return this.m_UciServer.AttachClient(this);
         }
 
         private void CheckServiceState()
@@ -363,7 +363,7 @@ namespace Cyteren.Tsp.Telephony
                 try
                 {
                     log.DebugFormat("CheckServiceState: Checking service state of UCI.NET server for {0}.", this.m_Line.Name);
-                    this.m_ServiceAvailable = ((UciServerConnection) this.m_UciServer).GetServiceState();
+                    this.m_ServiceAvailable = this.m_UciServer.GetServiceState();
                 }
                 catch (RemotingException remotingException)
                 {
@@ -418,9 +418,7 @@ namespace Cyteren.Tsp.Telephony
             {
                 log.Debug("OnConnectionFailed: Connecting to the UCI.NET server failed.");
             }
-            int num = this.m_failedAttempts + 1;
-            this.m_failedAttempts = num;
-            if (num >= 60)
+            if (++this.m_failedAttempts >= 60)
             {
                 this.m_failedAttempts = 0;
             }
@@ -487,9 +485,8 @@ namespace Cyteren.Tsp.Telephony
             Monitor.Enter(this);
             try
             {
-                bool flag;
-                flag = this.Connect(_TerminalServerMode);
-                if (flag)
+                bool started = this.Connect(_TerminalServerMode);
+                if (started)
                 {
                     this.StartReconnectTimer();
                     log.DebugFormat("Start: Connector for {0} successfully started.", this.m_Line.Name);
@@ -498,7 +495,7 @@ namespace Cyteren.Tsp.Telephony
                 {
                     log.DebugFormat("Start: Could not start connector for {0}", this.m_Line.Name);
                 }
-                return flag;
+                return started;
             }
             finally
             {
@@ -550,7 +547,7 @@ namespace Cyteren.Tsp.Telephony
                     throw new RemotingException("Cannot place call while not connected to UCI.NET server.");
                 }
                 log.DebugFormat("PlaceCall: TSP   --->  UCI.NET # PlaceCall(phoneNumber={0}, phone={1}) for {2}", number, phone, this.m_Line.Name);
-                return ((UciServerCommunicationCall) this.m_UciServer).PlaceCall(number, phone, "");
+                return this.m_UciServer.PlaceCall(number, phone, "");
             }
             catch (UciOutOfServiceException)
             {
@@ -578,7 +575,7 @@ namespace Cyteren.Tsp.Telephony
                     throw new RemotingException("Cannot hang up call while not connected to UCI.NET server.");
                 }
                 log.DebugFormat("HangupCall: TSP   --->  UCI.NET # HangupCall(callId={0}) for {1}", callId, this.m_Line.Name);
-                return ((UciServerCommunicationCall) this.m_UciServer).HangupCall(callId);
+                return this.m_UciServer.HangupCall(callId);
             }
             catch (UciOutOfServiceException)
             {

@@ -199,7 +199,6 @@ namespace Cyteren.Tsp.Telephony
                 Monitor.Enter(this);
                 try
                 {
-                    call = null;
                     // Returns null when the line is closed or the id is unknown; TryGetValue sets
                     // call to null on a miss.
                     if (m_Open)
@@ -219,16 +218,15 @@ namespace Cyteren.Tsp.Telephony
         private static string ParseTelNumber(uint countryCode, string number)
         {
             string modifiedNumber = null;
-            string temp = null;
-            char[] dialableTemp = null;
-            Exception exception = null;
+            string strippedNumber = null;
+            char[] unsupportedCharacters = null;
 
             try
             {
                 log.DebugFormat("ParseTelNumber: (countyCode={0}, number={1})", countryCode, number);
               
                 modifiedNumber = "";
-                temp = number;
+                strippedNumber = number;
                 if (string.IsNullOrEmpty(number))
                 {
                     // Empty number - dialtone state not supported
@@ -237,10 +235,10 @@ namespace Cyteren.Tsp.Telephony
                 else
                 {
                     // Not empty number
-                    dialableTemp = new char[] { 'W', '@', '$', '?' };
+                    unsupportedCharacters = new char[] { 'W', '@', '$', '?' };
 
                     // Any of these characters anywhere in the number rejects it.
-                    if (number.IndexOfAny(dialableTemp) != -1)
+                    if (number.IndexOfAny(unsupportedCharacters) != -1)
                     {
                         // Invalid characters in number - wait for next stage (not supported)
                         throw new TapiException("Invalid characters in number", NativeConstants.LINEERR_INVALADDRESS);
@@ -256,9 +254,9 @@ namespace Cyteren.Tsp.Telephony
                         if ((number.StartsWith("T", StringComparison.Ordinal)) || (number.StartsWith("P", StringComparison.Ordinal)))
                         {
                             // Tone or pulse mode.
-                            temp = number.Remove(0, 1);
+                            strippedNumber = number.Remove(0, 1);
                         }
-                        modifiedNumber = string.Format("{0}{1}", modifiedNumber, temp);
+                        modifiedNumber = string.Format("{0}{1}", modifiedNumber, strippedNumber);
                     }
                 }
             }
@@ -267,9 +265,8 @@ namespace Cyteren.Tsp.Telephony
                 // Every failure leaves here as a TapiException; the LINEERR_INVALADDRESS ones thrown
                 // above keep their code, any other gets LINEERR_OPERATIONFAILED. The original
                 // exception is kept as the inner exception.
-                exception = ex;
-                log.Info("ParseTelNumber: Could not parse destination number.", exception);
-                throw new TapiException("Could not parse destination number.", ex is TapiException ? ((TapiException)ex).ErrorCode : NativeConstants.LINEERR_OPERATIONFAILED, exception);
+                log.Info("ParseTelNumber: Could not parse destination number.", ex);
+                throw new TapiException("Could not parse destination number.", ex is TapiException ? ((TapiException)ex).ErrorCode : NativeConstants.LINEERR_OPERATIONFAILED, ex);
             }
 
             return modifiedNumber;
@@ -278,15 +275,14 @@ namespace Cyteren.Tsp.Telephony
         private static string GetLineNamePrefix()
         {
             RegistryKey regKey;
-            Exception exception = null;
 
             // Read once per process and cached, so later registry changes are not picked up. The
             // default is stored before reading, so a missing key or a failed read keeps it.
             if (s_LineNamePrefix == null)
             {
-                s_LineNamePrefix = "CYTEREN" + " Line";
+                s_LineNamePrefix = "CYTEREN Line";
 
-                regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + "CYTEREN\\TSP");
+                regKey = Registry.LocalMachine.OpenSubKey("Software\\CYTEREN\\TSP");
                 if (regKey != null)
                 {
                     try
@@ -297,8 +293,7 @@ namespace Cyteren.Tsp.Telephony
                     }
                     catch (Exception win32ex)
                     {
-                        exception = win32ex;
-                        log.Debug("GetLineNamePrefix: Could not read LineNamePrefix from registry.", exception);
+                        log.Debug("GetLineNamePrefix: Could not read LineNamePrefix from registry.", win32ex);
                     }
                     finally
                     {
@@ -313,14 +308,13 @@ namespace Cyteren.Tsp.Telephony
         private static string GetLineNameSeparator()
         {
             RegistryKey regKey;
-            Exception exception = null;
 
             // Same caching and fallback as GetLineNamePrefix, with a single space as the default.
             if (s_LineNameSeparator == null)
             {
                 s_LineNameSeparator = " ";
 
-                regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + "CYTEREN\\TSP");
+                regKey = Registry.LocalMachine.OpenSubKey("Software\\CYTEREN\\TSP");
                 if (regKey != null)
                 {
                     try
@@ -330,8 +324,7 @@ namespace Cyteren.Tsp.Telephony
                     }
                     catch (Exception win32ex)
                     {
-                        exception = win32ex;
-                        log.Debug("GetLineNameSeparator: Could not read LineNameSeparator from " + "registry.", exception);
+                        log.Debug("GetLineNameSeparator: Could not read LineNameSeparator from registry.", win32ex);
                     }
                     finally
                     {
@@ -347,7 +340,7 @@ namespace Cyteren.Tsp.Telephony
 
         #region Callbacks
 
-        public static void SetUp([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool terminalServerMode)
+        public static void SetUp(bool terminalServerMode)
         {
             Monitor.Enter(typeof(Line));
             try
@@ -374,13 +367,13 @@ namespace Cyteren.Tsp.Telephony
             this.m_Handle = lineHandle;
             // UInt32.MaxValue marks that no device id has been set; Activate(uint) accepts a
             // device id only while this value is present.
-            this.m_DeviceId = (uint)UInt32.MaxValue;
+            this.m_DeviceId = UInt32.MaxValue;
             if (wcInfo.WindowsUserName != null)
             {
                 this.m_Name = GetLineNamePrefix() + GetLineNameSeparator() + wcInfo.WindowsUserName;
-                // Convert.ToInt32 of an int returns it unchanged. In an unchecked context the cast
-                // to uint keeps the bits, so a hash of -2 becomes 4294967294.
-                this.m_PermanentId = (uint)Convert.ToInt32(wcInfo.WindowsUserName.GetHashCode());
+                // In an unchecked context the cast to uint keeps the bits, so a hash of -2 becomes
+                // 4294967294.
+                this.m_PermanentId = (uint)wcInfo.WindowsUserName.GetHashCode();
             } 
             else 
             {
@@ -485,7 +478,7 @@ namespace Cyteren.Tsp.Telephony
             {
                 uint currentDeviceId = m_DeviceId;
 
-                if (currentDeviceId == (uint)UInt32.MaxValue)
+                if (currentDeviceId == UInt32.MaxValue)
                 {
                     log.DebugFormat("Activate: Setting device id of {0} to {1}", this.Name, deviceId);
                     m_DeviceId = deviceId;
@@ -511,7 +504,7 @@ namespace Cyteren.Tsp.Telephony
             {
                 if (m_State != LineState.Active)
                 {
-                    if (m_DeviceId != (uint)UInt32.MaxValue)
+                    if (m_DeviceId != UInt32.MaxValue)
                     {
                         log.DebugFormat("Activate: Activating {0}", this.Name);
                         // The state must be Active before TryConnect, which connects only an open,
@@ -656,7 +649,7 @@ namespace Cyteren.Tsp.Telephony
             CommunicationFailure();
         }
 
-        public virtual void ReceiveServiceState([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool serviceState)
+        public virtual void ReceiveServiceState(bool serviceState)
         {
             log.DebugFormat("ReceiveServiceState: TSP   <---  UCI.NET # ReceiveServiceState(serviceState={0}) for {1}", serviceState, this.Name);
 
@@ -672,7 +665,6 @@ namespace Cyteren.Tsp.Telephony
             string callId = null;
             string callState = null;
             Call call = null;
-            Exception exception = null;
 
             Monitor.Enter(this);
             try
@@ -761,8 +753,7 @@ namespace Cyteren.Tsp.Telephony
             catch (Exception ex)
             {
                 // Exceptions are logged and swallowed, so none reaches the UCI caller.
-                exception = ex;
-                log.Warn("ReceiveCallState: Error during signal processing.", exception);
+                log.Warn("ReceiveCallState: Error during signal processing.", ex);
             }
             finally
             {
@@ -778,7 +769,6 @@ namespace Cyteren.Tsp.Telephony
         {
             string callId = null;
             Call call = null;
-            System.Runtime.Remoting.RemotingException remotingEx = null;
 
             Monitor.Enter(this);
             try
@@ -795,7 +785,6 @@ namespace Cyteren.Tsp.Telephony
                 }
 
                 string modifiedNumber = ParseTelNumber(countryCode, number);
-                callId = null;
 
                 try
                 {
@@ -810,13 +799,12 @@ namespace Cyteren.Tsp.Telephony
                 }
                 catch (System.Runtime.Remoting.RemotingException rex)
                 {
-                    remotingEx = rex;
                     string msg = string.Format("{0} failed to place call", Name);
-                    log.Info("MakeCall: "+msg+" due to RemotingException: "+remotingEx.Message);
+                    log.Info("MakeCall: "+msg+" due to RemotingException: "+rex.Message);
                     // Only a remoting failure counts as a communication failure; an out-of-service
                     // server just fails this call.
                     CommunicationFailure();
-                    throw new TapiException(msg, NativeConstants.LINEERR_INVALLINESTATE, remotingEx);
+                    throw new TapiException(msg, NativeConstants.LINEERR_INVALLINESTATE, rex);
                 }                    
 
                 // An empty call id means the server did not place the call.
@@ -850,13 +838,11 @@ namespace Cyteren.Tsp.Telephony
         public void DropCall(Call call)
         {
             bool triggerCommunicationFailure = false;
-            System.Runtime.Remoting.RemotingException remotingEx = null;
 
             Monitor.Enter(this);
             try
             {           
                 log.DebugFormat("DropCall: Call found, {0} dropping call...", Name);
-                triggerCommunicationFailure = false;
                 // The range test relies on the numeric order of CallState: only calls from
                 // Offering up to, but not including, Transferring are hung up at the server, and
                 // only while the line is Active.
@@ -878,8 +864,7 @@ namespace Cyteren.Tsp.Telephony
                     }
                     catch (System.Runtime.Remoting.RemotingException rex)
                     {
-                        remotingEx = rex;
-                        log.Info(String.Format("DropCall: {0} failed to drop call due to RemotingException: {1}", Name, remotingEx.Message));
+                        log.Info(String.Format("DropCall: {0} failed to drop call due to RemotingException: {1}", Name, rex.Message));
                         CommunicationFailure();
                         triggerCommunicationFailure = true;
                     }
@@ -951,7 +936,7 @@ namespace Cyteren.Tsp.Telephony
         }
 
 
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Only managed references are released; with disposing false nothing is done.
             if (disposing)

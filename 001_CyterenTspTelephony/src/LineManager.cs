@@ -60,28 +60,26 @@ namespace Cyteren.Tsp.Telephony {
 				// Pre-incrementing from zero means the first line gets handle 1 and later lines
 				// get 2, 3 and so on, so no line ever has handle 0. The counter is never
 				// decremented, so handles are not reused.
-				uint lineOrdinalNumber = ++lineCounter;
-				IntPtr lineHandle = new IntPtr((int)lineOrdinalNumber);
-				Cyteren.Tsp.Telephony.Line result = new Line(lineHandle, wcInfo, callbackMonitor, callManager, rsTspClient);
-				return result;
+				IntPtr lineHandle = new IntPtr((int)++lineCounter);
+				return new Line(lineHandle, wcInfo, callbackMonitor, callManager, rsTspClient);
 			}
 		}
 
 		/// <summary>Adds an already created Line instance.</summary>
-		private void AddLine(Line s) {
+		private void AddLine(Line line) {
 			lock (this) {
-				IntPtr lineHandle = s.Handle;
+				IntPtr lineHandle = line.Handle;
 				// A line whose handle or Windows user name is already mapped is not added.
-				if (!linesByHandle.ContainsKey(lineHandle) && (s.WcInfo.WindowsUserName == null || !linesByWindowsName.ContainsKey(s.WcInfo.WindowsUserName))) {
-					linesByHandle.Add(s.Handle, s);
-					if (s.WcInfo.WindowsUserName != null) {
-						linesByWindowsName.Add(s.WcInfo.WindowsUserName, s);
+				if (!linesByHandle.ContainsKey(lineHandle) && (line.WcInfo.WindowsUserName == null || !linesByWindowsName.ContainsKey(line.WcInfo.WindowsUserName))) {
+					linesByHandle.Add(line.Handle, line);
+					if (line.WcInfo.WindowsUserName != null) {
+						linesByWindowsName.Add(line.WcInfo.WindowsUserName, line);
 					}
 					log.DebugFormat("AddLine: Added {0} with id {1}",
-						s.Name, s.DeviceId);
+						line.Name, line.DeviceId);
 				} else {
 					log.WarnFormat("AddLine: Cannot add {0} with handle 0x{1:X8} that is allready present",
-						s.Name, (int)lineHandle);
+						line.Name, (int)lineHandle);
 				}
 			}
 		}
@@ -89,7 +87,6 @@ namespace Cyteren.Tsp.Telephony {
 		public Line FindByHandle(IntPtr handle) {
 			Line result = null;
 			lock(this) {
-				result = null;
 				linesByHandle.TryGetValue(handle, out result);
 				if (result == null) {
 					// An unknown handle is reported to TAPI as an invalid line handle rather than
@@ -103,7 +100,6 @@ namespace Cyteren.Tsp.Telephony {
 		public Line FindById(uint deviceId) {
 			Line result = null;
 			lock(this) {
-				result = null;
 				linesById.TryGetValue(deviceId, out result);
 				if (result == null) {
 					throw new TapiException("Invalid line device id " + deviceId, LINEERR_INVALLINEHANDLE);
@@ -117,7 +113,6 @@ namespace Cyteren.Tsp.Telephony {
 		public Line FindByWindowsName(string wci) {
 			Line result = null;
 			lock(this) {
-				result = null;
 				linesByWindowsName.TryGetValue(wci, out result);
 			}
 			return result;
@@ -180,15 +175,15 @@ namespace Cyteren.Tsp.Telephony {
 		}
 
 		/// <Callback>TspRegServ</Callback>
-		public virtual void ClientRegistered(Cyteren.TspRegistry.Contract.WinClientInformation s) {
-			log.DebugFormat("ClientRegistered: TSP   <---  TspRegServ # ClientRegistered(wci={0})", s);
-			UpdateLine(s);
+		public virtual void ClientRegistered(Cyteren.TspRegistry.Contract.WinClientInformation wci) {
+			log.DebugFormat("ClientRegistered: TSP   <---  TspRegServ # ClientRegistered(wci={0})", wci);
+			UpdateLine(wci);
 		}
 
 		/// <Callback>TspRegServ</Callback>
-		public virtual void ClientUnregistered(Cyteren.TspRegistry.Contract.WinClientInformation s) {
-			log.DebugFormat("ClientUnregistered: TSP   <---  TspRegServ # ClientUnregistered(wci={0})", s);
-			InactivateLine(s);
+		public virtual void ClientUnregistered(Cyteren.TspRegistry.Contract.WinClientInformation wci) {
+			log.DebugFormat("ClientUnregistered: TSP   <---  TspRegServ # ClientUnregistered(wci={0})", wci);
+			InactivateLine(wci);
 		}
 
 		private void InitTsLines() {
@@ -246,15 +241,14 @@ namespace Cyteren.Tsp.Telephony {
 		}
 
 		private static bool GetTerminalServerModeEnabled() {           
-			RegistryKey cyterenTspKey = Registry.LocalMachine.OpenSubKey("Software\\" + "CYTEREN" + "\\TSP");
+			RegistryKey cyterenTspKey = Registry.LocalMachine.OpenSubKey("Software\\CYTEREN\\TSP");
 			if (cyterenTspKey != null) {
 				byte[] value = null;
 				try {
 					// The value must be binary. A missing value or another type throws here, is
 					// caught below and leads to false.
 					value = (byte[]) cyterenTspKey.GetValue("TerminalServerMode");
-					Int32 numBytes = value.Length;
-					if (numBytes > 0) {
+					if (value.Length > 0) {
 						// Only the first byte counts: 0x01 enables terminal server mode, and any
 						// other first byte or an empty value disables it.
 						return (value[0] == 0x01);
@@ -271,13 +265,12 @@ namespace Cyteren.Tsp.Telephony {
 
 		/// <summary>This clean up method is called on disposal only.</summary>
 		private void CleanUp() {
-			Exception re = null;
 			lock(this) {
 				try {
 					log.Debug("CleanUp: LineManager going down...");
 					// no more notifications for me
 					if (rsTspClient != null) {
-						((IDisposable)rsTspClient).Dispose();
+						rsTspClient.Dispose();
 						// Clearing the field keeps a second CleanUp from disposing the client
 						// twice.
 						rsTspClient = null;
@@ -287,8 +280,7 @@ namespace Cyteren.Tsp.Telephony {
 					log.Debug("CleanUp: LineManager is down.");
 				} catch (Exception ex) {
 					// Failures are logged and swallowed, so Dispose does not throw from here.
-					re = ex;
-					log.Info("CleanUp: Failure cleaning up LineManager.", re);
+					log.Info("CleanUp: Failure cleaning up LineManager.", ex);
 				}
 			}
 		}
@@ -297,8 +289,8 @@ namespace Cyteren.Tsp.Telephony {
 			CleanUp();
 		}
 
-		protected virtual void Dispose(bool m) {
-			if (m) {
+		protected virtual void Dispose(bool disposing) {
+			if (disposing) {
 				Destroy();
 			}
 		}

@@ -45,9 +45,9 @@ namespace Cyteren.Tsp.Telephony
 		/// Called at timer ticks to check the health of the connection and to
 		/// reconnect if neccessary.
 		/// </summary>
-		/// <param name="s">Sender of the event.</param>
-		/// <param name="t">Event object.</param>
-		private void OnReconnectTimer(object s, ElapsedEventArgs t)
+		/// <param name="sender">Sender of the event.</param>
+		/// <param name="args">Event object.</param>
+		private void OnReconnectTimer(object sender, ElapsedEventArgs args)
 		{
 			// Every public operation, the timer tick and the constructor take the same lock on
 			// this instance, so a reconnect never overlaps a GetClients or RemoveClient call. The
@@ -79,8 +79,6 @@ namespace Cyteren.Tsp.Telephony
 		/// </summary>
 		private void Connect()
 		{
-			Exception exception = null;
-
 			lock (this)
 			{
 				try
@@ -116,8 +114,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (Exception e)
 				{
-					exception = e;
-					log.Error("Connect: Failed to connect to TSP registry service.", exception);
+					log.Error("Connect: Failed to connect to TSP registry service.", e);
 					// Disconnect runs before OnConnectionFailed, so the failure counter never sees
 					// a half-built connection as connected.
 					Disconnect();
@@ -131,8 +128,6 @@ namespace Cyteren.Tsp.Telephony
 		/// </summary>
 		private void Disconnect()
 		{
-			Exception exception = null;
-
 			lock (this)
 			{
 				try
@@ -144,8 +139,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (Exception e)
 				{
-					exception = e;
-					log.Error("Disconnect: Failed to disconnect from TSP registry service.", exception);
+					log.Error("Disconnect: Failed to disconnect from TSP registry service.", e);
 				}
 			}
 		}
@@ -216,8 +210,6 @@ namespace Cyteren.Tsp.Telephony
 		/// <returns>True if a proxy was successfully created, false otherwise.</returns>
 		private bool CreateProxy()
 		{
-			System.Exception exception = null;
-
 			{
 				if (_server != null)
 				{
@@ -237,8 +229,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
-					log.Error(string.Format("Failed to create proxy for remote object at {0}", TspConstants.IpcAddressForTsp), exception);
+					log.Error(string.Format("Failed to create proxy for remote object at {0}", TspConstants.IpcAddressForTsp), e);
 				}
 
 				return false;
@@ -270,7 +261,6 @@ namespace Cyteren.Tsp.Telephony
 			SecurityIdentifier sid = null;
 			NTAccount ntUser = null;
 			IDictionary props = null;
-			System.Exception exception = null;
 
 			{
 				if (_channel != null)
@@ -307,13 +297,13 @@ namespace Cyteren.Tsp.Telephony
 					props["exclusiveAddressUse"] = true;
 
 					_channel = new IpcChannel(props, clientProvider, serverProvider);
+					// Tested on the object at run time: Mono's IpcChannel is not securable.
 					ChannelServices.RegisterChannel(_channel, (object)_channel is ISecurableChannel);
 					return true;
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
-					log.Error("CreateChannel: Failed to create ipc channel to TSP registry service", exception);
+					log.Error("CreateChannel: Failed to create ipc channel to TSP registry service", e);
 				}
 
 				// The field is reset in case the channel was built but registration threw, so a
@@ -328,8 +318,6 @@ namespace Cyteren.Tsp.Telephony
 		/// </summary>
 		private void CleanChannel()
 		{
-			System.Exception exception = null;
-
 			{
 				try
 				{
@@ -344,16 +332,14 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
-					log.Error("CleanChannel: Failed to unregister channel to TSP registry service", exception);
+					log.Error("CleanChannel: Failed to unregister channel to TSP registry service", e);
 				}
 
 				// The channel is dropped even if unregistering threw, so the next Connect always
 				// builds a fresh one.
-				IpcChannel temp = _channel;
-				if (temp != null)
+				if (_channel != null)
 				{
-					IDisposable disposable = temp as IDisposable;
+					IDisposable disposable = _channel as IDisposable;
 					if (disposable != null)
 					{
 						disposable.Dispose();
@@ -368,8 +354,6 @@ namespace Cyteren.Tsp.Telephony
 		/// </summary>
 		private void AttachClient()
 		{
-			System.Exception exception = null;
-
 			lock (this)
 			{
 				try
@@ -399,20 +383,18 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (RemotingException e)
 				{
-					exception = e;
 					_attached = false;
 
 					if (_failedAttempts == 0)
 					{
 						// Do not print this error message for every retry.
-						log.Debug("AttachClient: TSP registry service is no longer available.", exception);
+						log.Debug("AttachClient: TSP registry service is no longer available.", e);
 					}
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
 					_attached = false;
-					log.Error("AttachClient: Failed to attach client to TSP registry service", exception);
+					log.Error("AttachClient: Failed to attach client to TSP registry service", e);
 				}
 			}
 		}
@@ -422,8 +404,6 @@ namespace Cyteren.Tsp.Telephony
 		/// </summary>
 		private void DetachClient()
 		{
-			Exception exception = null;
-
 			lock (this)
 			{
 				try
@@ -446,8 +426,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
-					log.Error("DetachClient: Failed to detach client from TSP registry service", exception);
+					log.Error("DetachClient: Failed to detach client from TSP registry service", e);
 				}
 			}
 		}
@@ -586,8 +565,6 @@ namespace Cyteren.Tsp.Telephony
 		/// <param name="wci">Parameter object to specify clients.</param>
 		public void RemoveClient(WinClientInformation wci)
 		{
-			Exception exception = null;
-
 			lock (this)
 			{
 				try
@@ -618,8 +595,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
-					log.Error("RemoveClient: Failure calling TSP registry service.", exception);
+					log.Error("RemoveClient: Failure calling TSP registry service.", e);
 					DetachClient();
 				}
 			}
@@ -631,8 +607,6 @@ namespace Cyteren.Tsp.Telephony
 		/// <returns>List of TSP clients that are currently connected to the TSP registry service. Null if failed.</returns>
 		public ICollection<WinClientInformation> GetClients()
 		{
-			Exception exception = null;
-
 			lock (this)
 			{
 				try
@@ -660,8 +634,7 @@ namespace Cyteren.Tsp.Telephony
 				}
 				catch (System.Exception e)
 				{
-					exception = e;
-					log.Error("GetClients: Failure calling TSP registry service.", exception);
+					log.Error("GetClients: Failure calling TSP registry service.", e);
 					DetachClient();
 				}
 			}

@@ -34,13 +34,9 @@ namespace Cyteren.Tsp.Telephony
 	{
 		public const int LINEERR_BADDEVICEID = unchecked((int)0x80000002);
 		public const int LINEERR_INVALADDRESS = unchecked((int)0x80000010);
+		public const int LINEERR_INVALCALLHANDLE = unchecked((int)0x80000018);
 		public const int LINEERR_INVALLINESTATE = unchecked((int)0x8000002C);
 		public const int LINEERR_OPERATIONFAILED = unchecked((int)0x80000048);
-	}
-
-	internal static class RegisterAPI
-	{
-		public const int LINEERR_INVALCALLHANDLE = unchecked((int)0x80000018);
 	}
 
 	internal static unsafe class TapiNative
