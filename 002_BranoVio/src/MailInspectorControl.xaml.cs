@@ -17,10 +17,9 @@ namespace BranoVio
             // This assumes the control is already hosted in an HwndSource. A null source throws
             // here.
             var source = PresentationSource.FromVisual(this) as HwndSource;
-            var compositionTarget = source.CompositionTarget;
             // Rendering of this control's window is switched to software only, which affects every
             // visual in that HwndSource.
-            compositionTarget.RenderMode = RenderMode.SoftwareOnly;
+            source.CompositionTarget.RenderMode = RenderMode.SoftwareOnly;
         }
     }
 }

@@ -9,11 +9,11 @@ namespace BranoVio.Helper
     public static class EmailParser
     {
         /// <summary>
-        /// Filter1 only matches at the start of the line; Filter2 matches after a space or
-        /// non-digit. Both also accept any run of six or more digits.
+        /// NumberAtLineStart only matches at the start of the line; NumberAfterSeparator matches
+        /// after a space or non-digit. Both also accept any run of six or more digits.
         /// </summary>
-        private static readonly Regex Filter1 = new Regex(@"^((\+|00)[^0][0-9\(\)\-]{1,}[\+0-9\(\)\-\/\s]{1,}|([\d]{1}(\s|\-){0,}){6,})");
-        private static readonly Regex Filter2 = new Regex(@"((\s|[^\d])(\+|0)[^0][\+0-9\(\)\-]{1,}[\+0-9\(\)\-\/\s]{1,}|([\d]{1}(\s|\-){0,}){6,})");
+        private static readonly Regex NumberAtLineStart = new Regex(@"^((\+|00)[^0][0-9\(\)\-]{1,}[\+0-9\(\)\-\/\s]{1,}|([\d]{1}(\s|\-){0,}){6,})");
+        private static readonly Regex NumberAfterSeparator = new Regex(@"((\s|[^\d])(\+|0)[^0][\+0-9\(\)\-]{1,}[\+0-9\(\)\-\/\s]{1,}|([\d]{1}(\s|\-){0,}){6,})");
         private static readonly Regex Min6Num = new Regex(@"([\d]{1}(\s|\-){0,}){6,}");
 
         private static readonly Regex GermanNumber =
@@ -58,7 +58,7 @@ namespace BranoVio.Helper
                 /*
                   Filter out potential phone numbers by hard coded regex
                 */
-                if ((Filter1.IsMatch(line) || Filter2.IsMatch(line)) && Min6Num.IsMatch(line))
+                if ((NumberAtLineStart.IsMatch(line) || NumberAfterSeparator.IsMatch(line)) && Min6Num.IsMatch(line))
                 {
                     // Of the first hit of each pattern, the one that starts earliest wins. A
                     // German "+49 ..." match therefore does not block an earlier local number.
@@ -72,7 +72,7 @@ namespace BranoVio.Helper
                     {
                         string number = match.Value.Trim();
 
-                        if (Filter1.IsMatch(number) || Filter2.IsMatch(number))
+                        if (NumberAtLineStart.IsMatch(number) || NumberAfterSeparator.IsMatch(number))
                         {
                             if (Min6Num.IsMatch(number))
                             {
@@ -84,9 +84,9 @@ namespace BranoVio.Helper
                         // match itself was rejected, so several numbers per line are found.
                         int pos = match.Index + match.Length;
                         string rest = line.Substring(pos);
-                        foreach (string number2 in GetPhoneNumbers(rest))
+                        foreach (string restNumber in GetPhoneNumbers(rest))
                         {
-                            yield return number2;
+                            yield return restNumber;
                         }
                     }
                 }

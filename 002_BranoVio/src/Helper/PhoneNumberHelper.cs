@@ -80,12 +80,12 @@ namespace BranoVio.Helper
                     }
                     else
                     {
-                        string areaCodeTouse = settings.AreaCode;
+                        string areaCodeToUse = settings.AreaCode;
                         // A local number with no area code configured stays as bare digits,
                         // without any country code.
-                        if (areaCodeTouse.IsNotNullOrEmpty())
+                        if (areaCodeToUse.IsNotNullOrEmpty())
                         {
-                            resultNumber = countryCodeToUse + areaCodeTouse + resultNumber;
+                            resultNumber = countryCodeToUse + areaCodeToUse + resultNumber;
                         }
                     }
                 }

@@ -523,14 +523,13 @@ namespace BranoVio.ViewModels.Settings
             PhoneNumberCache phoneNumberCache,
             MapiFolderCache mapiFolderCache)
         {
-            // Holds the plain-text password despite its name. The encrypted form wins when
-            // present, and the plain Password field is the fallback for settings stored without
-            // encryption.
-            var ewsEncryptedPassword = "";
+            // The plain-text password. The encrypted form wins when present, and the plain
+            // Password field is the fallback for settings stored without encryption.
+            var ewsPassword = "";
             if (!string.IsNullOrEmpty(ewsSettings.EncryptedPassword))
-                ewsEncryptedPassword = PasswordEncryption.decrypt(ewsSettings.EncryptedPassword);
+                ewsPassword = PasswordEncryption.decrypt(ewsSettings.EncryptedPassword);
             else
-                ewsEncryptedPassword = ewsSettings.Password;
+                ewsPassword = ewsSettings.Password;
             // The initializer runs the property setters, which set HasChanges to true; the
             // background task resets it to false.
             var viewModel = new SettingsViewModel()
@@ -542,7 +541,7 @@ namespace BranoVio.ViewModels.Settings
                 InternalNumberLength = settings.InternalNumberLength,
                 EwsUser = ewsSettings.User,
                 EwsUrl = ewsSettings.Url,
-                EwsPassword = ewsEncryptedPassword,
+                EwsPassword = ewsPassword,
                 EwsExchangeVersion = ewsSettings.ExchangeVersion,
                 IsCallPopupEnabledForExternalIncomingCalls = settings.IsCallPopupEnabledForExternalIncomingCalls,
                 IsCallPopupEnabledForInternalIncomingCalls = settings.IsCallPopupEnabledForInternalIncomingCalls,
