@@ -9,11 +9,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs A3–A7: the explorer pane, dialling, numbers in mails and contacts, popups, call log.</summary>
+    /// <summary>The explorer pane, dialling, numbers in mails and contacts, popups, call log.</summary>
     public class AddinCallingTests
     {
         [Fact]
-        public void A3_A4_PaneDialsFromDialBoxMailAndLogThroughTheUciServerAsTapiSeesIt()
+        public void PaneDialsFromDialBoxMailAndLogThroughTheUciServerAsTapiSeesIt()
         {
             using (var s = new AddinSession())
             using (var t = new TapiSession(withServer: false))
@@ -55,13 +55,13 @@ namespace Tests
         [InlineData("Bestellung ABC-0301234567", "")]
         [InlineData("kurz 12345", "")]
         [InlineData(null, "")]
-        public void A5_EmailParserFindsThePhoneNumbersOfAMail(string body, string expected)
+        public void EmailParserFindsThePhoneNumbersOfAMail(string body, string expected)
         {
             Assert.Equal(expected, string.Join("|", EmailParser.GetPhoneNumbers(body)));
         }
 
         [Fact]
-        public void A5_AContactShowsItsFilledPhoneFields()
+        public void AContactShowsItsFilledPhoneFields()
         {
             using (var s = new AddinSession(withServer: false))
             {
@@ -76,7 +76,7 @@ namespace Tests
         [InlineData(true, false, "201|Jonas Keller")]
         [InlineData(false, true, "0301234567|Anna Berg")]
         [InlineData(false, false, "")]
-        public void A6_PopupFollowsTheSettingsForInternalAndExternalCallsWithTheCachedName(bool internalCalls, bool externalCalls, string expected)
+        public void PopupFollowsTheSettingsForInternalAndExternalCallsWithTheCachedName(bool internalCalls, bool externalCalls, string expected)
         {
             using (var s = new AddinSession())
             {
@@ -100,7 +100,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A7_CallLogKeepsEveryEndedCallWithItsStateCappedAndClears()
+        public void CallLogKeepsEveryEndedCallWithItsStateCappedAndClears()
         {
             using (var s = new AddinSession())
             {

@@ -13,11 +13,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs A8–A10 and A12: the settings dialog's state, the directory check, the phone number cache.</summary>
+    /// <summary>The settings dialog's state, the directory check, the phone number cache.</summary>
     public class AddinSettingsTests
     {
         [Fact]
-        public void A8_OkSavesAndClosesAndThePhoneFollows()
+        public void OkSavesAndClosesAndThePhoneFollows()
         {
             using (var s = new AddinSession())
             {
@@ -37,7 +37,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A8_ApplySavesUntilTheNextEditAndCancelClosesWithoutSaving()
+        public void ApplySavesUntilTheNextEditAndCancelClosesWithoutSaving()
         {
             using (var s = new AddinSession())
             {
@@ -59,7 +59,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A8_FolderAndFieldChangesRebuildTheCachesAndNormalizationOffDoesNot()
+        public void FolderAndFieldChangesRebuildTheCachesAndNormalizationOffDoesNot()
         {
             using (var s = new AddinSession())
             {
@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A8_ChangedEwsSettingsAreStoredEncryptedAndReinitializeTheController()
+        public void ChangedEwsSettingsAreStoredEncryptedAndReinitializeTheController()
         {
             using (var s = new AddinSession())
             {
@@ -168,7 +168,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A9_DirectoryCheckSucceedsOnlyAgainstAReachableServerThatTakesTheLogin()
+        public void DirectoryCheckSucceedsOnlyAgainstAReachableServerThatTakesTheLogin()
         {
             using (var ews = new EwsEndpoint())
             using (var s = new AddinSession())
@@ -194,7 +194,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A10_CacheFindsAContactByANumberWrittenAnotherWayAndRefreshRebuildsIt()
+        public void CacheFindsAContactByANumberWrittenAnotherWayAndRefreshRebuildsIt()
         {
             using (var s = new AddinSession())
             {
@@ -211,7 +211,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A10_WithoutNormalizationTheCacheStaysEmpty()
+        public void WithoutNormalizationTheCacheStaysEmpty()
         {
             using (var s = new AddinSession())
             {
@@ -223,7 +223,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A12_ChoosingAndRemovingFieldsKeepsBothListsSortedAndDisjoint()
+        public void ChoosingAndRemovingFieldsKeepsBothListsSortedAndDisjoint()
         {
             using (var s = new AddinSession())
             {

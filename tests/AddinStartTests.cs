@@ -12,11 +12,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs A1, A2 and A11: registration, the add-in's start and number normalization.</summary>
+    /// <summary>Registration, the add-in's start and number normalization.</summary>
     public class AddinStartTests
     {
         [Fact]
-        public void A1_RegisterWritesTheAddinKeyAndUnregisterRemovesIt()
+        public void RegisterWritesTheAddinKeyAndUnregisterRemovesIt()
         {
             TestEnvironment.Init();
             var path = typeof(AddinModule).Assembly.Location;
@@ -33,7 +33,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A2_FirstStartStoresDefaultsAndTheEncryptedPasswordAndSecondStartKeepsSettings()
+        public void FirstStartStoresDefaultsAndTheEncryptedPasswordAndSecondStartKeepsSettings()
         {
             Action<EwsSettingsStore> plainPassword = store =>
             {
@@ -75,7 +75,7 @@ namespace Tests
         [InlineData("+49", "30", 4, "20 1", "20 1")]
         [InlineData("+49", "30", 3, "Tel.: 030 1234567", "+49301234567")]
         [InlineData("+49", "30", 3, "", "")]
-        public void A11_NormalizeNumberWithTheStartedAddinsSettings(string countryCode, string areaCode, int internalLength, string number, string expected)
+        public void NormalizeNumberWithTheStartedAddinsSettings(string countryCode, string areaCode, int internalLength, string number, string expected)
         {
             using (var s = new AddinSession(withServer: false))
             {
@@ -87,7 +87,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A11_InternalNumbersHaveTheInternalLength()
+        public void InternalNumbersHaveTheInternalLength()
         {
             using (new AddinSession(withServer: false))
             {

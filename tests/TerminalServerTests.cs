@@ -5,7 +5,7 @@ using UciServer = UciServerStub.UciServerStub;
 
 namespace Tests
 {
-    /// <summary>Job T14: one line per WinClient of the TSP registry service, each with its own UCI server.</summary>
+    /// <summary>One line per WinClient of the TSP registry service, each with its own UCI server.</summary>
     public class TerminalServerTests
     {
         private static TapiSession StartWith(params string[] registrations)

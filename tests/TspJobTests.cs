@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs T1–T13: the TSP driven by the TAPI stand-in against the UCI server stand-in.</summary>
+    /// <summary>The TSP driven by the TAPI stand-in against the UCI server stand-in.</summary>
     public class TspJobTests
     {
         private static TapiSession OpenSession()
@@ -18,7 +18,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T1_T2_StartEnumeratesOneLineWithCapsAndStatus()
+        public void StartEnumeratesOneLineWithCapsAndStatus()
         {
             using (var s = OpenSession())
             {
@@ -32,7 +32,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T3_OpenAttachesAndReconnectsAfterServerRestart()
+        public void OpenAttachesAndReconnectsAfterServerRestart()
         {
             using (var s = OpenSession())
             {
@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T4_PlaceCallRefusesBadNumbersAndRunsThroughItsStates()
+        public void PlaceCallRefusesBadNumbersAndRunsThroughItsStates()
         {
             using (var s = OpenSession())
             {
@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T5_RegistryValuesFormatTheNumbersTapiReads()
+        public void RegistryValuesFormatTheNumbersTapiReads()
         {
             using (TestEnvironment.TspValues("UseGermanNumberFormat", new byte[] { 1 }, "RemoveNumberPrefix", "9", "PrefixReplacement", "+49"))
             using (var s = OpenSession())
@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T6_InboundCallIsOfferedAnsweredAndEnded()
+        public void InboundCallIsOfferedAnsweredAndEnded()
         {
             using (var s = OpenSession())
             {
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T7_CallDialledAtThePhoneShowsUpAsOutbound()
+        public void CallDialledAtThePhoneShowsUpAsOutbound()
         {
             using (var s = OpenSession())
             {
@@ -105,7 +105,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T8_DropHangsUpOnlyCallsInTheDropRange()
+        public void DropHangsUpOnlyCallsInTheDropRange()
         {
             using (var s = OpenSession())
             {
@@ -121,7 +121,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T9_ClosedCallHandleIsGone()
+        public void ClosedCallHandleIsGone()
         {
             using (var s = OpenSession())
             {
@@ -134,7 +134,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T10_ServiceLossResetsCallsAndServerResetReattaches()
+        public void ServiceLossResetsCallsAndServerResetReattaches()
         {
             using (var s = OpenSession())
             {
@@ -153,7 +153,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T11_T12_CloseDetachesAndShutdownTearsDownTheChannel()
+        public void CloseDetachesAndShutdownTearsDownTheChannel()
         {
             using (var s = OpenSession())
             {
@@ -167,7 +167,7 @@ namespace Tests
         }
 
         [Fact]
-        public void T13_CallsFailOnALineNotActiveAndWithoutServer()
+        public void CallsFailOnALineNotActiveAndWithoutServer()
         {
             uint lines;
             IntPtr hdCall;
